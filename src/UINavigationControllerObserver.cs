@@ -44,7 +44,7 @@ namespace Xamarin.InsightsCore
 
 		public bool hasChildren {
 			get {
-				return false;
+				return true;
 			}
 		}
 

@@ -23,6 +23,11 @@ namespace Xamarin.InsightsCore
 				return new UINavigationControllerObserver(ref nav);
 			}
 
+			if (controller is UISplitViewController) {
+				var split = (UISplitViewController)controller;
+				return new UISplitViewControllerObserver(ref split);
+			}
+
 			if (controller is UIPageViewController) {
 				var pageView = (UIPageViewController)controller;
 				return new UIPageViewControllerObserver(ref pageView);
