@@ -27,7 +27,7 @@ namespace Tests
 		/// </summary>
 		public static void WaitForUITracking(UIWindow window)
 		{
-			Thread.Sleep(5500);
+			Thread.Sleep(6000);
 			window.InvokeOnMainThread(() => { });
 		}
 
