@@ -17,6 +17,7 @@ namespace Xamarin.InsightsCore
         }
 
 	    private static int machTaskSelf = -2;
+	    private static int machHostSelf;
 
         [DllImport("/usr/lib/libSystem.dylib", EntryPoint = "task_info")]
         private static extern int task_info(
@@ -80,7 +81,10 @@ namespace Xamarin.InsightsCore
         {
             vm_statistics vmStat = new vm_statistics();
 
-            int host = mach_host_self();
+            // mach_host_self adds a reference to the host port each call, so it is taken once.
+            if (machHostSelf == 0)
+                machHostSelf = mach_host_self();
+            int host = machHostSelf;
             int pagesize;
             if(host_page_size(host, out pagesize) != KERN_SUCCESS)
             {

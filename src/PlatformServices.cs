@@ -26,6 +26,8 @@ namespace Xamarin.InsightsCore
 		private void HandlePendingCrashReporterReport()
 		{
 			var pendingCrashReports = crashReporterHandler.PendingCrashReports;
+			if (pendingCrashReports == null)
+				return;
 
 			var eventArgs = new PortableCrashBlobEventArgs(pendingCrashReports, "plcrashreporter");
 			EventHandler<PortableCrashBlobEventArgs> handler = NewCrashBlob;
@@ -350,7 +352,7 @@ namespace Xamarin.InsightsCore
 				Directory.CreateDirectory(ConfigDirectory);
 			}
 			string path = Path.Combine(ConfigDirectory, id);
-			return File.OpenWrite(path);
+			return File.Create(path);
 		}
 
 		public string[] GetDirectoryListing()

@@ -19,13 +19,13 @@ namespace Xamarin.InsightsCore
 		static IntPtr ByNameAsPtr(string name)
 		{
 			// Get the size
-			var size = Marshal.AllocHGlobal(4); 
-			Marshal.WriteInt32(size, 0);
+			var size = Marshal.AllocHGlobal(IntPtr.Size);
+			Marshal.WriteIntPtr(size, IntPtr.Zero);
 
 			try {
 				sysctlbyname(name, IntPtr.Zero, size, IntPtr.Zero, 0);
 
-				int intSize = Marshal.ReadInt32(size);
+				int intSize = (int)Marshal.ReadIntPtr(size);
 				// A length of zero means the name gave nothing to read.
 				if (intSize < 1)
 					throw new Exception ("Could not read hardware paramater: " + name);

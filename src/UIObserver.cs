@@ -55,7 +55,10 @@ namespace Xamarin.InsightsCore
 		}
 		public void Dispose()
 		{
-
+			if (uiWindowObserver != null) {
+				uiWindowObserver.ViewControllerChanged -= UIWindowObserverOnViewControllerChanged;
+				uiWindowObserver.Dispose();
+			}
 		}
 
 		private EventHandler<UIViewController> viewControllerChanged;
@@ -93,11 +96,13 @@ namespace Xamarin.InsightsCore
 
 		/// <summary>
 		/// Walks the CurrentUIObserver chain down to the deepest observer and returns that
-		/// observer's view.
+		/// observer's view, or null before tracking has begun.
 		/// </summary>
 		public UIViewController CurrentView {
 			get {
 				var currentObserver = CurrentUIObserver;
+				if (currentObserver == null)
+					return null;
 				while (currentObserver.CurrentUIObserver != null) {
 					currentObserver = currentObserver.CurrentUIObserver;
 				}

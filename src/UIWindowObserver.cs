@@ -96,6 +96,11 @@ namespace Xamarin.InsightsCore
 		public void Dispose()
 		{
 			observer.Dispose();
+
+			if (childObserver.hasChildren) {
+				childObserver.ViewControllerChanged -= ChildObserverViewControllerChanged;
+			}
+			childObserver.Dispose();
 		}
 
 		protected virtual void OnViewChanged (UIViewController view) {

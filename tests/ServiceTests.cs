@@ -30,6 +30,10 @@ namespace Tests
 			}
 			using (var stream = services.GetFileWriteStreamBlocking("second"))
 			{
+				stream.Write(Encoding.UTF8.GetBytes("second file, longer at first"));
+			}
+			using (var stream = services.GetFileWriteStreamBlocking("second"))
+			{
 				stream.Write(Encoding.UTF8.GetBytes("second file"));
 			}
 

@@ -30,6 +30,7 @@ namespace Tests
 			services.TrackEvent += onTrack;
 			services.Ready();
 			var observer = new UIObserver();
+			Assert.Null(observer.CurrentView);
 			Host.WaitForUITracking(window);
 			var home = Navigation("Home");
 			var settings = Navigation("Settings");
