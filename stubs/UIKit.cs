@@ -112,18 +112,6 @@ namespace UIKit
 			stack.Add(viewController);
 			DidChangeValue("visibleViewController", viewController);
 		}
-
-		public UIViewController PopViewController(bool animated)
-		{
-			if (stack.Count < 2)
-			{
-				return null;
-			}
-			var popped = stack[stack.Count - 1];
-			stack.RemoveAt(stack.Count - 1);
-			DidChangeValue("visibleViewController", VisibleViewController);
-			return popped;
-		}
 	}
 
 	public class UISplitViewController : UIViewController
