@@ -29,25 +29,20 @@ namespace Xamarin.InsightsCore
 			if (pendingCrashReports == null)
 				return;
 
-			var eventArgs = new PortableCrashBlobEventArgs(pendingCrashReports, "plcrashreporter");
-			EventHandler<PortableCrashBlobEventArgs> handler = NewCrashBlob;
-			handler?.Invoke(this, eventArgs);
+			NewCrashBlob?.Invoke(this, new PortableCrashBlobEventArgs(pendingCrashReports, "plcrashreporter"));
 		}
 
 		private void MockOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
 		{
-			var unhandledException = UnhandledException;
-			unhandledException?.Invoke(sender, portableUnhandledExceptionEventArgs);
+			UnhandledException?.Invoke(sender, portableUnhandledExceptionEventArgs);
 		}
 
 		private void HandleException(object sender, Exception exception)
 		{
-			var unhandledException = UnhandledException;
-			var eventArgs = new PortableUnhandledExceptionEventArgs
+			UnhandledException?.Invoke(sender, new PortableUnhandledExceptionEventArgs
 			{
 				Exception = exception
-			};
-			unhandledException?.Invoke(sender, eventArgs);
+			});
 		}
 
 		public PlatformServices()
@@ -65,13 +60,11 @@ namespace Xamarin.InsightsCore
 			// has to happen on the UI thread, we dispatch it there.
 			new NSObject().BeginInvokeOnMainThread(() =>
 			{
-				var deviceResolution = new DeviceResolution
+				UpdateDeviceResolution(new DeviceResolution
 				{
 					Width = (float) UIScreen.MainScreen.Bounds.Width,
 					Height = (float) UIScreen.MainScreen.Bounds.Height
-				};
-
-				UpdateDeviceResolution(deviceResolution);
+				});
 			});
 
 			Reachability.InternetConnectionStatus();
@@ -433,8 +426,8 @@ namespace Xamarin.InsightsCore
 		private void GetAppUptime()
 		{
 			var appStart = Process.GetCurrentProcess().StartTime.ToUniversalTime();
-			var xamCreationEpoch = new DateTime(1970, 1, 1);
-			double diff = GetMilliSecondsSinceEpoch() - appStart.Subtract(xamCreationEpoch).TotalMilliseconds;
+			var epoch = new DateTime(1970, 1, 1);
+			double diff = GetMilliSecondsSinceEpoch() - appStart.Subtract(epoch).TotalMilliseconds;
 
 			EmitTrackEvent("X-Startup-Timing", "X-Xamarin-Duration", diff.ToString(CultureInfo.InvariantCulture));
 		}
