@@ -100,9 +100,7 @@ namespace Xamarin.InsightsCore
             }
 
 
-            long freeMemory = (long)vmStat.free_count * (long)pagesize;
-
-            return freeMemory;
+            return (long)vmStat.free_count * pagesize;
 
         }
 

@@ -14,8 +14,8 @@ namespace Xamarin.InsightsCore
 				return new UIViewControllerObserver(ref controller);
 
 			if (controller is UITabBarController) {
-				var items = (UITabBarController)controller;
-				return new TabBarControllerObserver(ref items);
+				var tabBar = (UITabBarController)controller;
+				return new TabBarControllerObserver(ref tabBar);
 			}
 
 			if (controller is UINavigationController) {
