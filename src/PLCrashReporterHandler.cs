@@ -17,7 +17,7 @@ namespace Xamarin.InsightsCore
 			}
 		}
 
-		public byte[] PendingCrashReports
+		public byte[] PendingCrashReport
 		{
 			get
 			{

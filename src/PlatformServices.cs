@@ -25,11 +25,11 @@ namespace Xamarin.InsightsCore
 
 		private void HandlePendingCrashReporterReport()
 		{
-			var pendingCrashReports = crashReporterHandler.PendingCrashReports;
-			if (pendingCrashReports == null)
+			var pendingCrashReport = crashReporterHandler.PendingCrashReport;
+			if (pendingCrashReport == null)
 				return;
 
-			NewCrashBlob?.Invoke(this, new PortableCrashBlobEventArgs(pendingCrashReports, "plcrashreporter"));
+			NewCrashBlob?.Invoke(this, new PortableCrashBlobEventArgs(pendingCrashReport, "plcrashreporter"));
 		}
 
 		private void MockOnUnhandledException(object sender, PortableUnhandledExceptionEventArgs portableUnhandledExceptionEventArgs)
